@@ -14,6 +14,10 @@ namespace CaldeDor.Core.V2;
 public sealed class EnrollmentRequiredException : Exception;
 public sealed class TrialExhaustedException : Exception;
 
+public enum DesktopAccessState { Empty, Purchased, Revoked, EnrollmentRequired, InvalidLicense, TrialStarted, TrialAvailable, TrialExhausted, ProductBlocked, ConnectionUnavailable, ActivationPending, Closed }
+public enum PaidCheckOutcome { NotPurchased, Activated, LicenseRevoked, InvalidLicense }
+public interface IAccessPolicy { bool CanEnter { get; } }
+
 /// <summary>
 /// All state-changing operations take _operation, so only one runs at a time. Dispose cancels
 /// _lifetime to abort those in flight.
@@ -38,7 +42,7 @@ public sealed class DesktopAccessController : IAccessPolicy, IDisposable {
     private ActivationCodeRequest? _redemption;
     public IDesktopProvisioning? Provisioning { get; }
     public string Username => _device.Username;
-    public int Grade => _product.Grade;
+    public PlanGrade Grade => (PlanGrade)_product.Grade;
     public string Sku => _product.Sku;
     public DesktopAccessState State { get; private set; }
     public DesktopAccessState LocalLicenseState { get; private set; }
@@ -74,7 +78,7 @@ public sealed class DesktopAccessController : IAccessPolicy, IDisposable {
         try {
             var read = _store.ReadLicense(_product);
             // No stored licence leaves State unchanged, which is Empty on the first read.
-            if (read.Status == StoreReadStatus.Empty) return;
+            if (read.Status == StoreReadStatus.Absent) return;
             if (read.Status != StoreReadStatus.Present) throw new InvalidDataException("Corrupt license storage.");
             _license = _verifier.VerifyLicense(read.Envelope!, _device, _product, Enrollment());
             var decision = _store.ReadDecision(_product);
@@ -264,6 +268,30 @@ public sealed class DesktopAccessController : IAccessPolicy, IDisposable {
         } finally { _operation.Release(); }
     }
 
+    /// <summary>
+    /// One paid-activation check: a licence already held or stored, else the account's entitlement
+    /// for this SKU, picked up once it is ACTIVE. Network, API and enrollment failures propagate.
+    /// </summary>
+    public async Task<PaidCheckOutcome> CheckPurchasedLicenseAsync(CancellationToken cancellation, Action retrieving) {
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation, _lifetime.Token);
+        await _operation.WaitAsync(linked.Token);
+        try {
+            if (IsPurchased || AdoptStoredLicense()) return PaidCheckOutcome.Activated;
+            var enrollment = OnlineEnrollment();
+            var entitlements = await _client.GetEntitlementsAsync(linked.Token);
+            linked.Token.ThrowIfCancellationRequested();
+            var state = entitlements.FirstOrDefault(e => e.Sku == _product.Sku)?.State;
+            if (state == "REVOKED") return PaidCheckOutcome.LicenseRevoked;
+            if (state != "ACTIVE") return PaidCheckOutcome.NotPurchased;
+            retrieving();
+            var envelope = await _client.PickupAsync(_product, linked.Token);
+            linked.Token.ThrowIfCancellationRequested();
+            try { AcceptPickedUpLicense(envelope, enrollment); }
+            catch (Exception ex) when (ex is InvalidDataException or JsonException or CryptographicException or FormatException or InvalidOperationException or KeyNotFoundException) { return PaidCheckOutcome.InvalidLicense; }
+            return PaidCheckOutcome.Activated;
+        } finally { _operation.Release(); }
+    }
+
     private void AcceptPickedUpLicense(string envelope, DeviceEnrollment enrollment) {
         var license = _verifier.VerifyLicense(envelope, _device, _product, enrollment);
         // The licence must name the device the client is using, not only the one that was
@@ -273,7 +301,7 @@ public sealed class DesktopAccessController : IAccessPolicy, IDisposable {
             var decision = _store.ReadDecision(_product);
             // Refuses to write over a corrupt decision or over one that this licence fails or that
             // revokes it.
-            if (decision.Status is not StoreReadStatus.Empty)
+            if (decision.Status is not StoreReadStatus.Absent)
                 if (decision.Status is not StoreReadStatus.Present || _verifier.VerifyDecision(decision.Envelope!, license).Status == "REVOKED")
                     throw new InvalidDataException("License has a local revocation or recovery conflict.");
             _store.WriteLicense(_product, envelope);

@@ -20,6 +20,35 @@ public sealed record DeviceRegistrationRequest(int FingerprintVersion, string Fi
 
 public sealed record RegisteredDevice([property: System.Text.Json.Serialization.JsonPropertyName("device_id")] string DeviceId, [property: System.Text.Json.Serialization.JsonPropertyName("username")] string Username, [property: System.Text.Json.Serialization.JsonPropertyName("enrollment")] JsonElement Enrollment);
 
+public interface ITrialStartClient
+{
+    Task<TrialStartResponse> StartTrialAsync(TrialStartRequest request, CancellationToken cancellation);
+}
+
+public interface ILicenseSyncService
+{
+    Task<string> SynchronizeAsync(PaidLicense license, CancellationToken cancellation);
+}
+
+public interface IActivationCodeClient
+{
+    Task<string> RedeemAsync(ActivationCodeRequest request, CancellationToken cancellation);
+}
+
+public interface IDeviceRegistrationClient
+{
+    Task<DeviceChallenge> ChallengeAsync(IDeviceIdentity device, string publicKey, CancellationToken cancellation);
+    Task<RegisteredDevice> RegisterAsync(DeviceRegistrationRequest request, CancellationToken cancellation);
+}
+
+public interface IDesktopV2Client : ITrialStartClient, ILicenseSyncService, IActivationCodeClient
+{
+    string? DeviceId { get; }
+    Task<IReadOnlyList<DesktopEntitlement>> GetEntitlementsAsync(CancellationToken cancellation);
+    Task<int> GetTrialStatusAsync(Product product, CancellationToken cancellation);
+    Task<string> PickupAsync(Product product, CancellationToken cancellation);
+}
+
 public sealed class DesktopV2Client : IDesktopV2Client, ITrialStartClient, ILicenseSyncService, IActivationCodeClient, IDeviceRegistrationClient
 {
     public static readonly Uri ApiBase = new("https://licensing.example/api/v2/");

@@ -1,5 +1,6 @@
 namespace CaldeDor.Core.V2;
 using System.IO;
+public interface IDeviceEnrollmentStore{StoreRead Read();void Write(string signedEnvelope);IDisposable AcquireWriteLock();}
 public sealed class FileDeviceEnrollmentStore:IDeviceEnrollmentStore
 {
     private readonly string _path;

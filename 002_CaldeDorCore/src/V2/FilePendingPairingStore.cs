@@ -2,6 +2,13 @@ namespace CaldeDor.Core.V2;
 using System.IO;
 using System.Text.Json;
 
+public interface IPendingPairingStore
+{
+    string? Read();
+    void Write(string id);
+    void Clear();
+}
+
 public sealed class FilePendingPairingStore : IPendingPairingStore
 {
     private readonly string _path;

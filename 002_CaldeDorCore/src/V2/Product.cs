@@ -3,6 +3,18 @@ using System.Text.RegularExpressions;
 
 namespace CaldeDor.Core.V2;
 
+/// <summary>None is a standalone product; the others are the six grades.</summary>
+public enum PlanGrade
+{
+    None,
+    Grade1,
+    Grade2,
+    Grade3,
+    Grade4,
+    Grade5,
+    Grade6
+}
+
 /// <summary>단일 제품 등급 또는 단독 제품(SKU)을 나타낸다.</summary>
 public sealed record Product
 {

@@ -21,6 +21,19 @@ using Org.BouncyCastle.Security;
 
 namespace CaldeDor.Core.V2;
 
+public interface IDeviceCredentialProvider
+{
+    string? DeviceId { get; }
+    Task<string> GetEnrolledCredentialAsync(CancellationToken cancellation);
+}
+
+public interface IDesktopProvisioning
+{
+    Task<DesktopPairing> BeginAsync(CancellationToken cancellation);
+    Task<bool> CompleteAsync(CancellationToken cancellation);
+    Task<bool> ResumeAsync(CancellationToken cancellation);
+}
+
 public sealed class DesktopProvisioningClient : IDeviceCredentialProvider, IDesktopProvisioning
 {
     public static readonly Uri ConnectPage = new("https://connect.example/connect");
@@ -258,7 +271,23 @@ public sealed class DesktopProvisioningClient : IDeviceCredentialProvider, IDesk
     }
 }
 
+public enum StoreReadStatus
+{
+    Absent,
+    Present,
+    Corrupt
+}
+
 public sealed record StoreRead(StoreReadStatus Status, string? Envelope = null);
+
+public interface ILicenseStore
+{
+    StoreRead ReadLicense(Product product);
+    StoreRead ReadDecision(Product product);
+    void WriteLicense(Product product, string envelope);
+    void WriteDecision(Product product, string envelope);
+    IDisposable AcquireWriteLock(Product product);
+}
 
 public sealed partial class FileLicenseStore : ILicenseStore
 {
@@ -327,6 +356,13 @@ public sealed record PaidActivationTiming
     public TimeSpan AttemptDeadline { get; init; } = TimeSpan.FromSeconds(30);
     public TimeSpan StartupDeadline { get; init; } = TimeSpan.FromSeconds(20);
     public TimeSpan MaxWait { get; init; } = TimeSpan.FromMinutes(30);
+}
+
+public interface IActivationIntentStore
+{
+    bool IsPending(Product product);
+    void MarkPending(Product product);
+    void Clear(Product product);
 }
 
 /// <summary>

@@ -1,6 +1,8 @@
 namespace CaldeDor.Core.V2;
 using System.IO;
 using CaldeDor.Core.Legacy;
+public interface ILocalDeviceEnrollmentProvider{DeviceEnrollment? ReadVerifiedIdentity();}
+public interface IProvisionedEnrollmentStore{DeviceEnrollment? ReadVerifiedIdentity();void StoreAuthenticatedEnrollment(string envelope);}
 public sealed class VerifiedLocalDeviceEnrollmentProvider(IDeviceEnrollmentStore store,ILicenseVerifier verifier,IDeviceIdentity identity,Func<byte[]> readPersistedPublicKey):IProvisionedEnrollmentStore,ILocalDeviceEnrollmentProvider
 {
     /// <summary>

@@ -15,6 +15,14 @@ namespace CaldeDor.Core.V2;
 public sealed record TrialStartRequest(string DeviceId, string Sku, string ClientNonce, string ProcessSessionId);
 public sealed record TrialStartResponse(string Grant, int Remaining, string ServerTime);
 
+public interface ILicenseVerifier
+{
+    PaidLicense VerifyLicense(string envelope, IDeviceIdentity device, Product product, DeviceEnrollment? enrollment);
+    DeviceEnrollment VerifyEnrollment(string envelope, IDeviceIdentity device, string deviceKeyDigest);
+    LicenseDecision VerifyDecision(string envelope, PaidLicense license);
+    void VerifyTrial(string envelope, TrialStartRequest request, Product product);
+}
+
 /// <summary>
 /// Verifies signed JSON envelopes against a fixed set of PEM public keys looked up by the payload's
 /// "kid" claim.

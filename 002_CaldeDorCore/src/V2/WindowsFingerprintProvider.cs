@@ -2,6 +2,7 @@ namespace CaldeDor.Core.V2;
 using System.IO;
 using System.Management;
 using Microsoft.Win32;
+public interface IDeviceFingerprintProvider{IReadOnlyDictionary<string,IEnumerable<string>> ReadSignals();string? ReadMachineFallback();}
 public sealed class WindowsFingerprintProvider:IDeviceFingerprintProvider
 {
     public IReadOnlyDictionary<string,IEnumerable<string>> ReadSignals()=>new Dictionary<string,IEnumerable<string>>{["uuid"]=Read("Win32_ComputerSystemProduct","UUID"),["board"]=Read("Win32_BaseBoard","SerialNumber"),["bios"]=Read("Win32_BIOS","SerialNumber"),["cpu"]=Read("Win32_Processor","ProcessorId")};
