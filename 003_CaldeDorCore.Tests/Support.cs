@@ -12,7 +12,7 @@ namespace CaldeDor.Core.Tests;
 sealed class Server : HttpMessageHandler
 {
     public readonly Dictionary<string, Func<JsonObject?, HttpResponseMessage>> Routes = new();
-    public readonly List<(string Route, JsonObject? Body)> Sent = new();
+    public readonly List<(string Route, JsonObject? Body, string? Credential)> Sent = new();
     public void On(string route, int status, string body) => Routes[route] = _ => Reply(status, body);
     public static HttpResponseMessage Reply(int status, string body) => new((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
     public static string Error(string code) => $"{{\"error\":{{\"code\":\"{code}\"}}}}";
@@ -21,7 +21,7 @@ sealed class Server : HttpMessageHandler
     {
         var route = request.RequestUri!.AbsoluteUri.Substring(DesktopV2Client.ApiBase.AbsoluteUri.Length);
         var body = request.Content is null ? null : JsonNode.Parse(await request.Content.ReadAsStringAsync(cancellation))!.AsObject();
-        Sent.Add((route, body));
+        Sent.Add((route, body, request.Headers.Authorization?.Parameter));
         return Routes.TryGetValue(route, out var answer) ? answer(body) : throw new HttpRequestException("Unreachable.");
     }
 }
@@ -94,32 +94,40 @@ sealed class World
     public DesktopAccessController Controller(IDeviceCredentialProvider? credentials = null, IDesktopProvisioning? provisioning = null)
         => new(Device, Product, Verifier, Store, Client(credentials), EnrollmentProvider, provisioning);
 
-    public string Sign(string domain, string format, object claims, string kid = "root-1", string issuedAt = "2026-01-01T00:00:00Z")
+    /// <summary>
+    /// Signs the claims as the vendor would; edit changes the payload before it is signed.
+    /// </summary>
+    public string Sign(string domain, string format, object claims, Action<JsonObject>? edit = null)
     {
         var payload = JsonSerializer.SerializeToNode(claims)!.AsObject();
-        payload["format"] = format; payload["kid"] = kid; payload["issued_at"] = issuedAt;
+        payload["format"] = format; payload["kid"] = "root-1"; payload["issued_at"] = "2026-01-01T00:00:00Z";
+        edit?.Invoke(payload);
         using var document = JsonDocument.Parse(payload.ToJsonString());
         var signature = Root.SignData(Encoding.UTF8.GetBytes(domain + CanonicalJson.Serialize(document.RootElement)), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         return new JsonObject { ["algorithm"] = "ES256-P1363", ["payload"] = payload, ["signature"] = Base64Url.Encode(signature) }.ToJsonString();
     }
 
-    public string Enrollment(string deviceId = DeviceId) => Sign(SignedArtifactVerifier.EnrollmentDomain, "CALDEDOR-DEVICE-ENROLLMENT-V2", new
+    public string KeyDigest => LegacyConvert.ToHexString(SHA256.HashData(DeviceKey));
+
+    public string Enrollment(string deviceId = DeviceId, Action<JsonObject>? edit = null) => Sign(SignedArtifactVerifier.EnrollmentDomain, "CALDEDOR-DEVICE-ENROLLMENT-V2", new
     {
         device_id = deviceId, device_fingerprint_version = 2, device_fingerprint_digest = Device.FingerprintDigest,
-        device_key_digest = LegacyConvert.ToHexString(SHA256.HashData(DeviceKey)), profile_enrollment_id = "5a4b3c2d-1e0f-4a9b-8c7d-6e5f4a3b2c1d"
-    });
+        device_key_digest = KeyDigest, profile_enrollment_id = "5a4b3c2d-1e0f-4a9b-8c7d-6e5f4a3b2c1d"
+    }, edit);
 
-    public string License(string deviceId = DeviceId, string? expiresAt = null) => Sign(SignedArtifactVerifier.LicenseDomain, "CALDEDOR-LICENSE-V2", new
+    public string License(Action<JsonObject>? edit = null) => Sign(SignedArtifactVerifier.LicenseDomain, "CALDEDOR-LICENSE-V2", new
     {
-        license_id = LicenseId, customer_id = "9e8d7c6b-5a4f-4e3d-8c2b-1a0f9e8d7c6b", device_id = deviceId, sku = Product.Sku, grade = Product.Grade,
-        device_fingerprint_version = 2, device_fingerprint_digest = Device.FingerprintDigest, expires_at = expiresAt, license_revision = 1
-    });
+        license_id = LicenseId, customer_id = "9e8d7c6b-5a4f-4e3d-8c2b-1a0f9e8d7c6b", device_id = DeviceId, sku = Product.Sku, grade = Product.Grade,
+        device_fingerprint_version = 2, device_fingerprint_digest = Device.FingerprintDigest, expires_at = (string?)null, license_revision = 1
+    }, edit);
 
-    public string Decision(string status, int version) => Sign(SignedArtifactVerifier.DecisionDomain, "CALDEDOR-LICENSE-DECISION-V2", new
+    public string Decision(string status, int version, string domain = SignedArtifactVerifier.DecisionDomain) => Sign(domain, "CALDEDOR-LICENSE-DECISION-V2", new
     {
         license_id = LicenseId, device_id = DeviceId, sku = Product.Sku, device_fingerprint_version = 2,
         device_fingerprint_digest = Device.FingerprintDigest, decision_version = version, status
     });
+
+    public PaidLicense VerifiedLicense() => Verifier.VerifyLicense(License(), Device, Product, EnrollmentProvider.ReadVerifiedIdentity());
 
     public static string Broken(string envelope)
     {
