@@ -1,0 +1,40 @@
+using CaldeDor.Core.V2;
+
+namespace CaldeDor.Core.Tests;
+
+public class TransportTests
+{
+    const string Entitlements = "desktop/entitlements";
+
+    [Fact]
+    public async Task The_licensing_client_refuses_redirects_oversized_bodies_and_unknown_entitlement_states()
+    {
+        var world = new World();
+        var client = world.Client();
+
+        world.Server.Routes[Entitlements] = _ => { var redirect = Server.Reply(302, "{}"); redirect.Headers.Location = new Uri("https://elsewhere.example/"); return redirect; };
+        Assert.Equal("REDIRECT_REJECTED", (await Assert.ThrowsAsync<V2ApiException>(() => client.GetEntitlementsAsync(CancellationToken.None))).Code);
+
+        world.Server.On(Entitlements, 200, "[\"" + new string('a', 33 * 1024) + "\"]");
+        await Assert.ThrowsAsync<InvalidDataException>(() => client.GetEntitlementsAsync(CancellationToken.None));
+
+        world.Server.On(Entitlements, 200, "[{\"sku\":\"CALDEDOR-G3\",\"state\":\"ACTIVE\"},{\"sku\":\"CALDEDOR-G4\",\"state\":\"PAUSED\"}]");
+        await Assert.ThrowsAsync<InvalidDataException>(() => client.GetEntitlementsAsync(CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Retry_after_is_clamped_to_fifteen_minutes()
+    {
+        var world = new World();
+        world.Server.Routes[Entitlements] = _ =>
+        {
+            var response = Server.Reply(429, Server.Error("RATE_LIMITED"));
+            response.Headers.RetryAfter = new(TimeSpan.FromHours(1));
+            return response;
+        };
+
+        var limited = await Assert.ThrowsAsync<V2ApiException>(() => world.Client().GetEntitlementsAsync(CancellationToken.None));
+
+        Assert.Equal(TimeSpan.FromMinutes(15), limited.RetryAfter);
+    }
+}
