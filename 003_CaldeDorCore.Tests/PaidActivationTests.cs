@@ -83,13 +83,13 @@ public class PaidActivationTests
     }
 
     [Fact]
-    public async Task Rate_limiting_waits_the_servers_retry_after()
+    public async Task Rate_limiting_waits_the_servers_retry_after_up_to_fifteen_minutes()
     {
         var world = new World();
         world.Server.Routes[Entitlements] = _ =>
         {
             var response = Server.Reply(429, Server.Error("RATE_LIMITED"));
-            response.Headers.RetryAfter = new(TimeSpan.FromSeconds(120));
+            response.Headers.RetryAfter = new(TimeSpan.FromHours(1));
             return response;
         };
         var delays = new List<TimeSpan>();
@@ -98,7 +98,7 @@ public class PaidActivationTests
 
         await coordinator.StartWaitingAsync(false);
 
-        Assert.Equal(TimeSpan.FromSeconds(121.5), Assert.Single(delays));
+        Assert.Equal(TimeSpan.FromSeconds(901.5), Assert.Single(delays));
     }
 
     [Fact]

@@ -21,20 +21,4 @@ public class TransportTests
         world.Server.On(Entitlements, 200, "[{\"sku\":\"CALDEDOR-G3\",\"state\":\"ACTIVE\"},{\"sku\":\"CALDEDOR-G4\",\"state\":\"PAUSED\"}]");
         await Assert.ThrowsAsync<InvalidDataException>(() => client.GetEntitlementsAsync(CancellationToken.None));
     }
-
-    [Fact]
-    public async Task Retry_after_is_clamped_to_fifteen_minutes()
-    {
-        var world = new World();
-        world.Server.Routes[Entitlements] = _ =>
-        {
-            var response = Server.Reply(429, Server.Error("RATE_LIMITED"));
-            response.Headers.RetryAfter = new(TimeSpan.FromHours(1));
-            return response;
-        };
-
-        var limited = await Assert.ThrowsAsync<V2ApiException>(() => world.Client().GetEntitlementsAsync(CancellationToken.None));
-
-        Assert.Equal(TimeSpan.FromMinutes(15), limited.RetryAfter);
-    }
 }
