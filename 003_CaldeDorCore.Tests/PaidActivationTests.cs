@@ -6,7 +6,9 @@ public class PaidActivationTests
 {
     const string Entitlements = "desktop/entitlements", Pickup = "desktop/licenses/pickup";
 
-    static PaidActivationCoordinator Coordinator(World world, DesktopAccessController access, Func<int, Task>? delay = null, IActivationIntentStore? intent = null, Func<DateTimeOffset>? clock = null)
+    static string Entitlement(World world, string state) => $"[{{\"sku\":\"{world.Product.Sku}\",\"state\":\"{state}\"}}]";
+
+    static PaidActivationCoordinator Coordinator(DesktopAccessController access, Func<int, Task>? delay = null, IActivationIntentStore? intent = null, Func<DateTimeOffset>? clock = null)
     {
         var waits = 0;
         return new PaidActivationCoordinator(access, intent, delay: (_, _) => delay?.Invoke(++waits) ?? Task.CompletedTask, random: () => 0, clock: clock);
@@ -20,12 +22,12 @@ public class PaidActivationTests
         var license = world.License();
         world.Server.On(Entitlements, 200, "[]");
         var phases = new List<PaidActivationPhase>();
-        var coordinator = Coordinator(world, access, waits =>
+        var coordinator = Coordinator(access, waits =>
         {
             // The purchase completes while the coordinator waits for the second time.
             if (waits == 2)
             {
-                world.Server.On(Entitlements, 200, $"[{{\"sku\":\"{world.Product.Sku}\",\"state\":\"ACTIVE\"}}]");
+                world.Server.On(Entitlements, 200, Entitlement(world, "ACTIVE"));
                 world.Server.On(Pickup, 200, license);
             }
             return Task.CompletedTask;
@@ -49,10 +51,10 @@ public class PaidActivationTests
         async Task<PaidActivationPhase> Run(string state, Func<World, string> license)
         {
             var world = new World();
-            world.Server.On(Entitlements, 200, $"[{{\"sku\":\"{world.Product.Sku}\",\"state\":\"{state}\"}}]");
+            world.Server.On(Entitlements, 200, Entitlement(world, state));
             world.Server.On(Pickup, 200, license(world));
             var access = world.Controller();
-            var coordinator = Coordinator(world, access);
+            var coordinator = Coordinator(access);
             await coordinator.StartWaitingAsync();
             Assert.False(access.IsPurchased);
             Assert.Empty(world.Store.Files);
@@ -107,7 +109,7 @@ public class PaidActivationTests
         var world = new World();
         world.Server.On(Entitlements, 200, "[]");
         var now = DateTimeOffset.UnixEpoch;
-        var coordinator = Coordinator(world, world.Controller(), _ => { now += TimeSpan.FromMinutes(31); return Task.CompletedTask; }, clock: () => now);
+        var coordinator = Coordinator(world.Controller(), _ => { now += TimeSpan.FromMinutes(31); return Task.CompletedTask; }, clock: () => now);
 
         await coordinator.StartWaitingAsync();
 
@@ -121,7 +123,7 @@ public class PaidActivationTests
         var world = new World();
         var intent = new MemoryActivationIntentStore();
         intent.MarkPending(world.Product);
-        var coordinator = Coordinator(world, world.Controller(), intent: intent);
+        var coordinator = Coordinator(world.Controller(), intent: intent);
 
         await coordinator.StartStartupRecoveryAsync();
 
@@ -136,7 +138,7 @@ public class PaidActivationTests
         var world = new World();
         world.Server.On(Entitlements, 200, "[]");
         PaidActivationCoordinator coordinator = null!;
-        coordinator = Coordinator(world, world.Controller(), _ => { coordinator.Stop(true); return Task.CompletedTask; });
+        coordinator = Coordinator(world.Controller(), _ => { coordinator.Stop(true); return Task.CompletedTask; });
 
         await coordinator.StartWaitingAsync();
 
@@ -154,7 +156,7 @@ public class PaidActivationTests
 
         var running = coordinator.StartWaitingAsync(false);
         await waiting.Task;
-        world.Server.On(Entitlements, 200, $"[{{\"sku\":\"{world.Product.Sku}\",\"state\":\"REVOKED\"}}]");
+        world.Server.On(Entitlements, 200, Entitlement(world, "REVOKED"));
         await coordinator.CheckNowAsync().WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.True(running.IsCompleted);

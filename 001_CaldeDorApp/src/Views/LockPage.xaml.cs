@@ -70,7 +70,7 @@ private async Task RefreshTrialAsync(){if(_busy||_visible is null)return;SetBusy
     // open the redraw is deferred through _renderAfterDialog, and CloseDialog performs it.
     if(_visible is not null)if(_dialog==DialogKind.None){RenderState();}else _renderAfterDialog=true;}catch(OperationCanceledException){}finally{SetBusy(false);}}
 /// <summary>Formats remaining-trial counts with Persian digits.</summary>
-static string Persian(int number)=>new(number.ToString().Select(c=>c>='0'&&c<='9'?"۰۱۲۳۴۵۶۷۸۹"[c-'0']:c).ToArray());
+static string Persian(int number)=>PersianText.Digits(number.ToString());
 void CopyHwid_Click(object sender,RoutedEventArgs e){if(_dialog==DialogKind.None)Copy(_access.Username,"شناسه کاربری کپی شد.");}
 void CopyPhone_Click(object sender,RoutedEventArgs e)=>Copy(SupportPhone,"شماره پشتیبانی کپی شد.");
 void CopyMessage_Click(object sender,RoutedEventArgs e)=>Copy(_preparedMessage,"پیام آماده کپی شد.");

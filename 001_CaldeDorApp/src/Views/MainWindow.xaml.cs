@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         page.SkipRequested += (_, _) => { _activation.Stop(false); ShowLock(); };
         Content = page;
         await _activation.StartStartupRecoveryAsync();
-        if (Content == page && !page.Succeeded && !_access.IsPurchased) ShowLock();
+        if (Content == page && !_access.IsPurchased) ShowLock();
     }
 
     void ShowLock()
