@@ -9,5 +9,5 @@ public static class AppBranding
     /// The grade's Persian ordinal, e.g. "سوم" for the third grade. A standalone product has no grade
     /// name.
     /// </summary>
-    public static string GradeName(PlanGrade grade) => PersianPageNumber.FromNumber((int)grade);
+    public static string GradeName(PlanGrade grade) => grade == PlanGrade.None ? "" : PersianPageNumber.FromNumber((int)grade);
 }
