@@ -54,10 +54,6 @@ public static class LegacyRandom
         return data;
     }
 }
-public static class LegacyRandomSource
-{
-    public static Random Shared => Random.Shared;
-}
 public static class LegacyEcdsa
 {
     public static ECDsa Create() => ECDsa.Create();
@@ -66,7 +62,6 @@ public static class LegacySignatureFormat
 {
     public const DSASignatureFormat IeeeP1363FixedFieldConcatenation = DSASignatureFormat.IeeeP1363FixedFieldConcatenation;
 }
-public sealed class LegacyCompletionSource(TaskCreationOptions options) : TaskCompletionSource(options);
 public static class LegacyPbkdf2
 {
     public static byte[] Pbkdf2(byte[] password, byte[] salt, int iterations, HashAlgorithmName algorithm, int length)

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using CaldeDor.Core.Legacy;
 
 namespace CaldeDor.Core.V2;
 public enum PaidActivationMode
@@ -50,7 +49,7 @@ public sealed class PaidActivationCoordinator : IDisposable
     private readonly Func<DateTimeOffset> _clock;
     private readonly object _gate = new();
     private CancellationTokenSource? _session;
-    private LegacyCompletionSource? _wake;
+    private TaskCompletionSource? _wake;
     private Task _running = Task.CompletedTask;
     private int _generation;
     private bool _disposed;
@@ -69,7 +68,7 @@ public sealed class PaidActivationCoordinator : IDisposable
         _timing = timing ?? PaidActivationTiming.Default;
         _delay = delay ?? Task.Delay;
         // The random source is only used for jitter; NextDelay clamps its value into 0 to 1.
-        _random = random ?? LegacyRandomSource.Shared.NextDouble;
+        _random = random ?? Random.Shared.NextDouble;
         _clock = clock ?? (() => DateTimeOffset.UtcNow);
     }
 
@@ -169,7 +168,7 @@ public sealed class PaidActivationCoordinator : IDisposable
     {
         var cancellation = new CancellationTokenSource();
         _session = cancellation;
-        _wake = new LegacyCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _wake = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         Mode = mode;
         Attempts = 0;
         // The generation is incremented here, so the first session gets 1 and every later Begin or
@@ -309,7 +308,7 @@ public sealed class PaidActivationCoordinator : IDisposable
         {
             // A consumed wake is replaced so the next wait can be woken again.
             if (_wake?.Task.IsCompleted == true)
-                _wake = new LegacyCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                _wake = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         }
         token.ThrowIfCancellationRequested();
     }
