@@ -89,7 +89,7 @@ public sealed class DesktopV2Client : IDesktopV2Client, ITrialStartClient, ILice
         {
             var json = JsonSerializer.Serialize(body);
             // Size is measured in UTF-8 bytes, the encoding actually sent, not in characters.
-            if (Encoding.UTF8.GetByteCount(json) > 32 * 1024)
+            if (Encoding.UTF8.GetByteCount(json) > StrictJson.MaxBytes)
             {
                 throw new InvalidDataException("Request too large.");
             }
@@ -106,7 +106,7 @@ public sealed class DesktopV2Client : IDesktopV2Client, ITrialStartClient, ILice
         }
         // Early rejection from the declared length only; a missing header leaves the count-based
         // check in the read loop below as the limit.
-        if (response.Content.Headers.ContentLength is > 32 * 1024)
+        if (response.Content.Headers.ContentLength is > StrictJson.MaxBytes)
         {
             throw new InvalidDataException("Response too large.");
         }
@@ -119,7 +119,7 @@ public sealed class DesktopV2Client : IDesktopV2Client, ITrialStartClient, ILice
             // Checked before each write, so the buffer never holds more than 32 KiB (32768 bytes)
             // even when Content-Length is absent or understated; a chunk that would cross the cap
             // throws.
-            if (bytes.Length + n > 32 * 1024)
+            if (bytes.Length + n > StrictJson.MaxBytes)
             {
                 throw new InvalidDataException("Response too large.");
             }

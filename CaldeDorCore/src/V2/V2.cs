@@ -242,19 +242,19 @@ public sealed class DesktopProvisioningClient : IDeviceCredentialProvider, IDesk
         // Each request is held to 15 seconds total, on top of the caller's token.
         deadline.CancelAfter(TimeSpan.FromSeconds(15));
         using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(DesktopV2Client.ApiBase, route));
-        var json = JsonSerializer.Serialize(body); if (Encoding.UTF8.GetByteCount(json) > 32768) throw new InvalidDataException("Request too large.");
+        var json = JsonSerializer.Serialize(body); if (Encoding.UTF8.GetByteCount(json) > StrictJson.MaxBytes) throw new InvalidDataException("Request too large.");
         request.Content = new StringContent(json, Encoding.UTF8, "application/json");
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
         // Redirects are refused, so a proof body is never sent to an address other than ApiBase.
         if ((int)response.StatusCode is >= 300 and < 400) throw new V2ApiException("REDIRECT_REJECTED", response.StatusCode);
         // The declared length is checked first to fail early; the loop below still caps the real
         // bytes read at 32 KiB, since the header may be missing or wrong.
-        if (response.Content.Headers.ContentLength > 32768) throw new InvalidDataException("Response too large.");
+        if (response.Content.Headers.ContentLength > StrictJson.MaxBytes) throw new InvalidDataException("Response too large.");
         using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
         using var bytes = new MemoryStream(); var buffer = new byte[4096]; int n;
         while ((n = await stream.ReadAsync(buffer, 0, buffer.Length, deadline.Token)) > 0)
         {
-            if (bytes.Length + n > 32768) throw new InvalidDataException("Response too large.");
+            if (bytes.Length + n > StrictJson.MaxBytes) throw new InvalidDataException("Response too large.");
             bytes.Write(buffer, 0, n);
         }
         // Decoding throws on invalid UTF-8 and does not swap it for replacement characters.
