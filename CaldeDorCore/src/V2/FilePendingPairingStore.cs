@@ -18,7 +18,7 @@ public sealed class FilePendingPairingStore : IPendingPairingStore
         if (read.Status == StoreReadStatus.Absent) return null;
         if (read.Status != StoreReadStatus.Present) throw new InvalidDataException("Invalid pending pairing.");
         using var document = StrictJson.Parse(read.Envelope);
-        // Presumably restricts the root to exactly the pairing_id field before it is read.
+        // Restricts the root to exactly the pairing_id field before it is read.
         StrictJson.Fields(document.RootElement, "pairing_id");
         var value = document.RootElement.GetProperty("pairing_id").GetString();
         // The round-trip comparison rejects values that parse but aren't in lowercase canonical
@@ -29,7 +29,7 @@ public sealed class FilePendingPairingStore : IPendingPairingStore
     public void Write(string id) {
         // Only the format is checked here; the original string is written as given, so a
         // non-canonical id would later fail Read.
-        if (!Guid.TryParseExact(id, "D", out var canonical)) throw new InvalidDataException("Invalid pairing.");
+        if (!Guid.TryParseExact(id, "D", out _)) throw new InvalidDataException("Invalid pairing.");
         FileLicenseStore.Write(_path, JsonSerializer.Serialize(new { pairing_id = id }));
     }
     public void Clear() { if (File.Exists(_path)) File.Delete(_path); }

@@ -137,8 +137,7 @@ public sealed class DesktopProvisioningClient : IDeviceCredentialProvider, IDesk
             var r = doc.RootElement;
             if (r.TryGetProperty("enrollment", out _)) StrictJson.Fields(r, "device_id", "credential", "scope", "enrollment");
             else StrictJson.Fields(r, "device_id", "credential", "scope");
-            var s = r.GetProperty("scope");
-            var scope = s.GetString();
+            var scope = r.GetProperty("scope").GetString();
             if (scope != "desktop" && scope != "tombstone_only") throw new InvalidDataException("Invalid device scope.");
             // Only the "desktop" scope may carry an enrollment to store; "tombstone_only" works
             // against the enrollment already held.
