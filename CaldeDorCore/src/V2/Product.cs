@@ -15,7 +15,7 @@ public enum PlanGrade
     Grade6
 }
 
-/// <summary>단일 제품 등급 또는 단독 제품(SKU)을 나타낸다.</summary>
+/// <summary>A single grade or a standalone product, with its SKU.</summary>
 public sealed record Product
 {
     /// <summary>
