@@ -49,8 +49,7 @@ public partial class ActivationRecoveryPage : UserControl
         Succeeded = true;
         // The progress is shown as complete and the bypass action hidden.
         RecoveryProgress.IsIndeterminate = false;
-        // 100 is the ProgressBar default Maximum, so this shows a full bar.
-        RecoveryProgress.Value = 100;
+        RecoveryProgress.Value = RecoveryProgress.Maximum;
         SkipButton.Visibility = Visibility.Collapsed;
         RecoveryTitle.Text = title;
         RecoveryDetail.Text = detail;
